@@ -132,7 +132,7 @@ namespace ENVIS.Online
                     mail.IsBodyHtml = true;
                     foreach (string path in (attachments ?? new List<string>()).Where(File.Exists))
                     {
-                        mail.Attachments.Add(new Attachment(path));
+                        mail.Attachments.Add(new Attachment(new MemoryStream(File.ReadAllBytes(path)), Path.GetFileName(path)));
                     }
                     Directory.CreateDirectory(main.MailFolderName);
                     SmtpClient client = new SmtpClient
@@ -155,7 +155,7 @@ namespace ENVIS.Online
         public string CreateLogAttachement()
         {
             Directory.CreateDirectory(main.TempFolderName);
-            string path = Path.Combine(main.TempFolderName, "ServiceLog.txt");
+            string path = Path.Combine(main.TempFolderName, "ServiceLog_" + Guid.NewGuid().ToString("N") + ".txt");
             string[] log = File.Exists(main.LogFileName) ? ReadShared(main.LogFileName) : new string[0];
             File.WriteAllLines(path, log.Skip(Math.Max(0, log.Length - 200)));
             return path;
