@@ -27,7 +27,7 @@ namespace EOnlineReports.eplug
         private readonly ComboBox CB_Period = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
         private readonly NumericUpDown NUD_Hours = new NumericUpDown { Minimum = 1, Maximum = 10000 };
         private readonly DateTimePicker DTP_SendTime = new DateTimePicker { Format = DateTimePickerFormat.Time, ShowUpDown = true };
-        private readonly CheckedListBox CLB_EmailGroups = new CheckedListBox { Height = 60 };
+        private readonly CheckedListBox CLB_EmailGroups = new CheckedListBox { Height = 60, CheckOnClick = true };
         private readonly CheckBox CHB_StoreReports = new CheckBox();
         private readonly TextBox TB_StoreFolder = new TextBox();
         private readonly CheckBox CHB_StateReport = new CheckBox();
@@ -43,8 +43,8 @@ namespace EOnlineReports.eplug
             this.setting = setting;
             Text = Resources.GlobalTR.Report;
             Width = 520;
-            Height = 640;
-            StartPosition = FormStartPosition.CenterParent;
+            Height = 600;
+            StartPosition = FormStartPosition.CenterScreen;
 
             ToDB db = setting.Databases != null && setting.Databases.Count > 0 ? setting.Databases[0] : new ToDB();
             CB_ReportType.Items.AddRange(new object[] { "Default", "User file", "From database" });

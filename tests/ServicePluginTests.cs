@@ -137,5 +137,11 @@ namespace EOnlineReports.eplug.Tests
 
             Assert.Equal(DateTime.Parse(next), host.Request("REPORTS_GETALLLOOPS").bd.ListReportSetting[0].NextSend);
         }
+    
+        [Fact]
+        public void VersionInformationNamesTheAssemblyAndItsVersion()
+        {
+            Assert.Equal("EOnlineReports.eplug rev. 2.5.24.17692 (2.5.24.17692) R", VersionInformation.FullVersionInfo);
+        }
     }
 }
