@@ -12,7 +12,7 @@ namespace EOnlineReports.eplug.Tests
     /// <summary>
     /// Joins the plugins as the ENVIS hosts do: the service stand-in on a new working folder, plugins found by ID.
     /// </summary>
-    public class Host : IDisposable
+    public class Host
     {
         public readonly string Work = Path.Combine(Path.GetTempPath(), "eplug-" + Guid.NewGuid().ToString("N"));
         public readonly ServiceMainThread Main;
@@ -73,11 +73,6 @@ namespace EOnlineReports.eplug.Tests
         public string[] Files(string pattern)
         {
             return Directory.GetFiles(Work, pattern, SearchOption.AllDirectories);
-        }
-
-        public void Dispose()
-        {
-            Service.Save();
         }
     }
 }
