@@ -38,22 +38,14 @@ namespace ENVIS
             {
                 DateTime t = time == DateTime.MinValue ? DateTime.Now : time;
                 DateTime end = t.Date;
-                switch (definition.Period)
-                {
-                    case ReportPeriod.Hour: end = end.AddHours(t.Hour); break;
-                    case ReportPeriod.Week: end = end.AddDays(-(((int)t.DayOfWeek + 6) % 7)); break;
-                    case ReportPeriod.Month: end = new DateTime(t.Year, t.Month, 1); break;
-                    case ReportPeriod.Quarter: end = new DateTime(t.Year, (t.Month - 1) / 3 * 3 + 1, 1); break;
-                    case ReportPeriod.Year: end = new DateTime(t.Year, 1, 1); break;
-                }
                 DateTime start;
                 switch (definition.Period)
                 {
-                    case ReportPeriod.Hour: start = end.AddHours(-1); break;
-                    case ReportPeriod.Week: start = end.AddDays(-7); break;
-                    case ReportPeriod.Month: start = end.AddMonths(-1); break;
-                    case ReportPeriod.Quarter: start = end.AddMonths(-3); break;
-                    case ReportPeriod.Year: start = end.AddYears(-1); break;
+                    case ReportPeriod.Hour: end = end.AddHours(t.Hour); start = end.AddHours(-1); break;
+                    case ReportPeriod.Week: end = end.AddDays(-(((int)t.DayOfWeek + 6) % 7)); start = end.AddDays(-7); break;
+                    case ReportPeriod.Month: end = new DateTime(t.Year, t.Month, 1); start = end.AddMonths(-1); break;
+                    case ReportPeriod.Quarter: end = new DateTime(t.Year, (t.Month - 1) / 3 * 3 + 1, 1); start = end.AddMonths(-3); break;
+                    case ReportPeriod.Year: end = new DateTime(t.Year, 1, 1); start = end.AddYears(-1); break;
                     default: start = end.AddDays(-1); break;
                 }
                 dateRange = new DateRange(start, end);
@@ -100,16 +92,16 @@ namespace ENVIS
                 "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
                 "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] /Resources << /Font << /F1 4 0 R >> >> /Contents 5 0 R >>",
                 "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
-                string.Format("<< /Length {0} >>\nstream\n{1}endstream", Bytes(content.ToString()).Length, content),
+                string.Format("<< /Length {0} >>\nstream\n{1}endstream", content.Length, content),
             };
             StringBuilder pdf = new StringBuilder("%PDF-1.4\n");
             List<int> offsets = new List<int>();
             for (int i = 0; i < objects.Length; i++)
             {
-                offsets.Add(Bytes(pdf.ToString()).Length);
+                offsets.Add(pdf.Length);
                 pdf.AppendFormat("{0} 0 obj\n{1}\nendobj\n", i + 1, objects[i]);
             }
-            int xref = Bytes(pdf.ToString()).Length;
+            int xref = pdf.Length;
             pdf.AppendFormat("xref\n0 {0}\n0000000000 65535 f \n", objects.Length + 1);
             foreach (int offset in offsets)
             {
@@ -119,7 +111,7 @@ namespace ENVIS
             File.WriteAllBytes(path, Bytes(pdf.ToString()));
         }
 
-        /// <summary>One byte a character, as the font's encoding: Latin-1 and '?' for the rest.</summary>
+        /// <summary>One byte a character (so offsets are string lengths), as the font's encoding: Latin-1 and '?' for the rest.</summary>
         private static byte[] Bytes(string text)
         {
             byte[] bytes = new byte[text.Length];
