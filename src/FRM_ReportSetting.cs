@@ -20,7 +20,7 @@ namespace EOnlineReports.eplug
         private readonly TextBox TB_Database = new TextBox();
         private readonly TextBox TB_User = new TextBox();
         private readonly TextBox TB_Password = new TextBox { UseSystemPasswordChar = true };
-        private readonly TextBox TB_Objects = new TextBox { Multiline = true, Height = 60, ScrollBars = ScrollBars.Vertical };
+        private readonly TextBox TB_Objects = new TextBox { Multiline = true, AcceptsReturn = true, Height = 60, ScrollBars = ScrollBars.Vertical };
         private readonly TextBox TB_ReportPath = new TextBox();
         private readonly ComboBox CB_ReportType = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
         private readonly TextBox TB_UserPath = new TextBox();
