@@ -107,12 +107,15 @@ namespace EOnlineReports.eplug
         public ReportSetting Apply()
         {
             setting.filename = TB_FileName.Text;
-            setting.Databases = new List<ToDB> { new ToDB { SQLServerName = TB_Server.Text, DBName = TB_Database.Text, UserID = TB_User.Text, PasswordD = TB_Password.Text } };
+            setting.Databases = new List<ToDB> { new ToDB { SQLServerName = TB_Server.Text, DBName = TB_Database.Text, UserID = TB_User.Text, PasswordD = TB_Password.Text } }
+                .Concat((setting.Databases ?? new List<ToDB>()).Skip(1)).ToList();
+            List<MnameObject> previous = setting.MnameObjects ?? new List<MnameObject>();
             setting.MnameObjects = new List<MnameObject>();
             foreach (string line in TB_Objects.Lines.Where(l => l.Trim().Length > 0))
             {
                 string[] parts = line.Split(';').Select(p => p.Trim()).ToArray();
-                MnameObject mo = new MnameObject { Object = parts[0], ObjectAlias = parts[0], MName = parts.ElementAtOrDefault(1), MNameAlias = parts.ElementAtOrDefault(1) };
+                MnameObject old = previous.FirstOrDefault(o => o.Object == parts[0] && o.MName == parts.ElementAtOrDefault(1));
+                MnameObject mo = new MnameObject { Object = parts[0], ObjectAlias = old != null ? old.ObjectAlias : parts[0], MName = parts.ElementAtOrDefault(1), MNameAlias = old != null ? old.MNameAlias : parts.ElementAtOrDefault(1) };
                 mo.SmpIdentify.IdentifyString = parts.ElementAtOrDefault(2);
                 int deviceNo;
                 int.TryParse(parts.ElementAtOrDefault(3), out deviceNo);

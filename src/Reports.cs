@@ -150,6 +150,10 @@ namespace EOnlineReports.eplug
                 {
                     milisec = 1;
                 }
+                if (milisec > int.MaxValue)
+                {
+                    milisec = int.MaxValue;
+                }
                 this.MainTimer.Elapsed = LaunchOperation;
                 this.MainTimer.SetIntervalAndStart(milisec);
             }
@@ -164,7 +168,7 @@ namespace EOnlineReports.eplug
         /// <param name="arg"></param>
         private void LaunchOperation(object sender, EventArgs arg)
         {
-            List<LaunchTimes> List = list.GetNextTimes();
+            List<LaunchTimes> List = list.GetNextDownloadTime() > DateTime.Now.Ticks ? null : list.GetNextTimes();
             SetTimer();
             if (List == null)
             {
@@ -451,18 +455,21 @@ namespace EOnlineReports.eplug
                 main.IncrementCounter(main.Counter_TotalExceptions);
                 main.IncrementCounter(main.Counter_TotalExceptionsPS);
                 ServiceLog.Error("Wrong format of file", e);
+                return;
             }
             catch (IOException e)
             {
                 main.IncrementCounter(main.Counter_TotalExceptions);
                 main.IncrementCounter(main.Counter_TotalExceptionsPS);
                 ServiceLog.Error("File read error", e);
+                return;
             }
             catch (Exception e)
             {
                 main.IncrementCounter(main.Counter_TotalExceptions);
                 main.IncrementCounter(main.Counter_TotalExceptionsPS);
                 ServiceLog.Fatal("Unsuported exception", e);
+                return;
             }
             ServiceLog.Info("List of reports loops loaded");
             Save();
@@ -737,9 +744,9 @@ namespace EOnlineReports.eplug
                         sendtime.Hour, sendtime.Minute, sendtime.Second).AddMonths(1);
                 case -4: // quarterly
                     int month = 4, year = nextsend.Year;
-                    if ((nextsend.Month / 3) > 2) { year++; month = 1; }
-                    else if ((nextsend.Month / 3) > 1) { month = 10; }
-                    else if ((nextsend.Month / 3) > 0) { month = 7; }
+                    if (((nextsend.Month - 1) / 3) > 2) { year++; month = 1; }
+                    else if (((nextsend.Month - 1) / 3) > 1) { month = 10; }
+                    else if (((nextsend.Month - 1) / 3) > 0) { month = 7; }
                     else { month = 4; }
                     return new DateTime(year, month, 1,
                         sendtime.Hour, sendtime.Minute, sendtime.Second);
@@ -792,6 +799,7 @@ namespace EOnlineReports.eplug
                         {
                             DateTime launchTime = CalculateLaunchTime(Dict[ID]);
                             Dict[ID].NextSend = launchTime;
+                            list.RemoveByOperID(ID);
                             AddToLaunchTimes(new LaunchTimes(ID, launchTime.Ticks));
                         }
                         else
@@ -819,6 +827,7 @@ namespace EOnlineReports.eplug
                     {
                         DateTime launchTime = CalculateLaunchTime(Dict[ID]);
                         Dict[ID].NextSend = launchTime;
+                        list.RemoveByOperID(ID);
                         AddToLaunchTimes(new LaunchTimes(ID, launchTime.Ticks));
                     }
                     else
@@ -948,7 +957,7 @@ namespace EOnlineReports.eplug
                     if (Dict[ID].ListResults.Count > 5)
                     {
                         Dict[ID].ListResults.Sort(new Comparison<Result>(Dict[ID].SortDescendingTime));
-                        Dict[ID].ListResults.RemoveAt(0);
+                        Dict[ID].ListResults.RemoveAt(Dict[ID].ListResults.Count - 1);
                     }
                     Dict[ID].ListResults.Add(result);
 
@@ -1210,7 +1219,7 @@ namespace EOnlineReports.eplug
                     {
                         //Setting instance of class that paramentgerise creation of pdf
                         PdfExportOptions pdfOptions = new PdfExportOptions();
-                        string rheader = ThisReport.HeaderText.Length>0 ? ThisReport.HeaderText : Translation.Report;
+                        string rheader = ValidateFileName(ThisReport.HeaderText.Length>0 ? ThisReport.HeaderText : Translation.Report);
                         string seppar = "-";
                         string docname = rheader + seppar + DateTime.Now.ToString("dd_MM_yy");
                         string bckpath = string.Format(@"{0}\{1}", main.ReportsFolderName, docname);
@@ -1386,7 +1395,7 @@ namespace EOnlineReports.eplug
         {
             str = Regex.Escape(str);
             str = str.Replace(@"\.", ".");
-            str = str.Replace(@"\*", "*");
+            str = str.Replace(@"\*", ".*");
             str += "$";
             return str;
         }
@@ -1755,7 +1764,7 @@ namespace EOnlineReports.eplug
                     {
                         PdfExportOptions pdfOptions = new PdfExportOptions();
                         //Now setting path for files;
-                        string rheader = ThisReport.HeaderText.Length > 0 ? ThisReport.HeaderText : Translation.Report;
+                        string rheader = ValidateFileName(ThisReport.HeaderText.Length > 0 ? ThisReport.HeaderText : Translation.Report);
                         string seppar = "-";
                         string docname = rheader + seppar + DateTime.Now.ToString("dd_MM_yy");
                         string bckpath = string.Format(@"{0}\{1}", main.TempFolderName, docname);
@@ -1874,7 +1883,7 @@ namespace EOnlineReports.eplug
                 exmessage = "Configuration is empty";
                 return false;
             }
-            if (!File.Exists(finpath) && !setting.OtherSetting)
+            if (finpath != "" && !File.Exists(finpath) && !setting.OtherSetting)
             {
                 exmessage = "PDF file not found";
                 return false;
@@ -1959,6 +1968,7 @@ namespace EOnlineReports.eplug
                 lock (Lock_MainTimer)
                 {
                     this.Timer_Main.Elapsed += this.Done;
+                    this.Timer_Main.Interval = interval;
                     this.Elapsed = elapsed;
                 }
             }
@@ -1969,13 +1979,14 @@ namespace EOnlineReports.eplug
             // Méthodes
             private void Done(object obj, EventArgs e)
             {
-                if (this._Elapsed != null)
-                {
-                    this._Elapsed(obj, e);
-                }
+                EventHandler elapsed = this._Elapsed;
                 lock (Lock_MainTimer)
                 {
                     this.Elapsed = null;
+                }
+                if (elapsed != null)
+                {
+                    elapsed(obj, e);
                 }
             }
 

@@ -75,6 +75,7 @@ namespace EOnlineReports.eplug
                 lock (Lock_MainTimer)
                 {
                     Timer_Main.Elapsed += new System.Timers.ElapsedEventHandler(Done);
+                    Timer_Main.Interval = interval;
                     Elapsed = elapsed;
                 }
             }
@@ -89,14 +90,16 @@ namespace EOnlineReports.eplug
 
             private void Done(object obj, EventArgs e)
             {
-                if (_Elapsed != null)
-                {
-                    _Elapsed(obj, e);
-                }
+                EventHandler elapsed = _Elapsed;
 
                 lock (Lock_MainTimer)
                 {
                     Elapsed = null;
+                }
+
+                if (elapsed != null)
+                {
+                    elapsed(obj, e);
                 }
             }
 
@@ -540,14 +543,17 @@ namespace EOnlineReports.eplug
             catch (InvalidOperationException ioex)
             {
                 ServiceLog.Error("Wrong format of file", ioex);
+                return;
             }
             catch (IOException ioex)
             {
                 ServiceLog.Error("File read error", ioex);
+                return;
             }
             catch (Exception ex)
             {
                 ServiceLog.Fatal("Unsuported exception", ex);
+                return;
             }
             ServiceLog.Info("List of reports loops loaded");
 
@@ -872,6 +878,7 @@ namespace EOnlineReports.eplug
                         {
                             DateTime NextSend = CalculateLaunchTime(Dict[item]);
                             Dict[item].NextSend = NextSend;
+                            list.RemoveByOperID(item);
                             AddToLaunchTimes(new LaunchTimes(item, NextSend.Ticks));
                         }
                         else
@@ -899,6 +906,7 @@ namespace EOnlineReports.eplug
                     {
                         DateTime NextSend = CalculateLaunchTime(Dict[ID]);
                         Dict[ID].NextSend = NextSend;
+                        list.RemoveByOperID(ID);
                         AddToLaunchTimes(new LaunchTimes(ID, NextSend.Ticks));
                     }
                     else
@@ -961,7 +969,7 @@ namespace EOnlineReports.eplug
 
         private void LaunchOperation(object sender, EventArgs arg)
         {
-            List<LaunchTimes> times = list.GetNextTimes();
+            List<LaunchTimes> times = list.GetNextDownloadTime() > DateTime.Now.Ticks ? null : list.GetNextTimes();
 
             SetTimer();
 
@@ -1254,7 +1262,7 @@ namespace EOnlineReports.eplug
                             if (Dict[ID].ListResults.Count > 5)
                             {
                                 Dict[ID].ListResults.Sort(Dict[ID].SortDescendingTime);
-                                Dict[ID].ListResults.RemoveAt(0);
+                                Dict[ID].ListResults.RemoveAt(Dict[ID].ListResults.Count - 1);
                             }
                         }
                         catch (Exception e)
@@ -1411,6 +1419,7 @@ namespace EOnlineReports.eplug
                                 && catchdaterange.DateMin == repRange.DateMin
                                 && catchdaterange.DateMax == repRange.DateMax)
                             {
+                                rep.Dispose();
                                 return null;
                             }
                             else
@@ -1429,6 +1438,7 @@ namespace EOnlineReports.eplug
                         {
                             ServiceLog.Error("3: " + generex);
                             ServiceLog.Error(generex.StackTrace);
+                            rep.Dispose();
                             info = new InfoClass(new QUADETOR.Remoting.Structures.Result(QUADETOR.Remoting.Structures.Result.State.Error, DateTime.Now, Resources.GlobalTR.FailedToCreateReport, generex.Message), true, false, true, int.MaxValue, false, true);
                             return null;
                         }
@@ -1939,7 +1949,7 @@ namespace EOnlineReports.eplug
         {
             string ret = Regex.Escape(str);
             ret = ret.Replace(@"\.", ".");
-            ret = ret.Replace(@"\*", @"*");
+            ret = ret.Replace(@"\*", @".*");
             ret = ret + "$";
 
             return ret;
@@ -2355,6 +2365,7 @@ namespace EOnlineReports.eplug
                         catch (Exception pdfex)
                         {
                             uname = string.Empty;
+                            rep.Dispose();
                             ReportsServicePlugin.ServiceLog.Error(pdfex);
                         }
 
@@ -2460,7 +2471,7 @@ namespace EOnlineReports.eplug
                 return false;
             }
 
-            if (File.Exists(finpath) == false && setting.OtherSetting == false)
+            if (finpath != "" && File.Exists(finpath) == false && setting.OtherSetting == false)
             {
                 exmessage = "PDF file not found";
                 return false;
@@ -2567,7 +2578,10 @@ namespace EOnlineReports.eplug
                     string path = userpath;
                     if (File.Exists(path))
                     {
-                        Main = SettingTreeNode.LoadReportNodes(new FileStream(path, FileMode.Open));
+                        using (FileStream stream = new FileStream(path, FileMode.Open))
+                        {
+                            Main = SettingTreeNode.LoadReportNodes(stream);
+                        }
                     }
                     break;
 

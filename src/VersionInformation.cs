@@ -21,7 +21,7 @@ namespace EOnlineReports.eplug
 
         public static string FullVersionInfo
         {
-            get { return String.Format("{0} rev. {1} ({3}) {2}", AssemblyName, VersionInformation.AssemblyVersion, VersionInformation.ReleaseType, VersionInformation.AssemblyVersion); }
+            get { return String.Format("{0} rev. {1} ({3}) {2}", AssemblyName, VersionInformation.WCREV, VersionInformation.ReleaseType, VersionInformation.WCDATE); }
         }
     }
 }

@@ -50,6 +50,45 @@ namespace EOnlineReports.eplug.Tests
         }
 
         [Fact]
+        public void ScheduledFailureIsMailedAndTheNextReportStillRuns()
+        {
+            Host host = new Host();
+            ReportSetting noDatabase = Host.Setting(evaluating: 1);
+            noDatabase.Databases.Clear();
+            noDatabase.LastSend = DateTime.Now.AddHours(-1).AddMinutes(-1);
+            ReportSetting later = Host.Setting(evaluating: 1);
+            later.LastSend = DateTime.Now.AddHours(-1).AddSeconds(3);
+            Msg load = new Msg("REPORTS_LOADLOOPS");
+            load.bd.ListReportSetting = new List<ReportSetting> { noDatabase, later };
+            host.Service.ProcessMessage(load, true, false);
+
+            Stopwatch watch = Stopwatch.StartNew();
+            while (host.Files("*.eml").Length < 2 && watch.Elapsed < TimeSpan.FromSeconds(20)) Thread.Sleep(100);
+
+            string[] mails = host.Files("*.eml").Select(File.ReadAllText).ToArray();
+            Assert.Single(mails, m => m.Contains("No database set"));
+            Assert.Single(mails, m => m.Contains("Daily report.pdf"));
+        }
+
+        [Fact]
+        public void EnablingAnEnabledReportSchedulesItOnce()
+        {
+            Host host = new Host();
+            ReportSetting setting = Host.Setting(evaluating: 1);
+            DateTime last = DateTime.Now.AddHours(-1).AddSeconds(2);
+            setting.LastSend = last;
+            Msg load = new Msg("REPORTS_LOADLOOPS");
+            load.bd.ListReportSetting = new List<ReportSetting> { setting };
+            host.Service.ProcessMessage(load, true, false);
+            host.Request("REPORTS_ENABLEDISABLELOOP", ids: new List<int> { 1 }, enable: true);
+
+            Thread.Sleep(5000);
+            ReportSetting sent = host.Request("REPORTS_GETALLLOOPS").bd.ListReportSetting[0];
+            Assert.Single(host.Files("*.eml"));
+            Assert.Equal(last.AddHours(2), sent.NextSend);
+        }
+
+        [Fact]
         public void SendNowMailsTheReportNamedFromThePlaceholders()
         {
             Host host = new Host();

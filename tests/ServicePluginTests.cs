@@ -103,6 +103,17 @@ namespace EOnlineReports.eplug.Tests
         }
 
         [Fact]
+        public void AnUnreadableSettingsFileIsNotSavedOver()
+        {
+            Host host = new Host();
+            string file = host.Main.ConfigsFolderName + "ReportsSetting.xml";
+            File.WriteAllText(file, "<MsgBody><ListReportSetting><ReportSetting><ID>1</ID>");
+
+            host.NewService();
+            Assert.Equal("<MsgBody><ListReportSetting><ReportSetting><ID>1</ID>", File.ReadAllText(file));
+        }
+
+        [Fact]
         public void BackupSaveReturnsAllAndLoadLoopsLoadsThem()
         {
             Host host = new Host();
@@ -139,9 +150,9 @@ namespace EOnlineReports.eplug.Tests
         }
     
         [Fact]
-        public void VersionInformationNamesTheAssemblyAndItsVersion()
+        public void VersionInformationNamesTheAssemblyItsRevisionAndDate()
         {
-            Assert.Equal("EOnlineReports.eplug rev. 2.5.24.17692 (2.5.24.17692) R", VersionInformation.FullVersionInfo);
+            Assert.Equal("EOnlineReports.eplug rev. 17692 (2026/07/29 08:15:24) R", VersionInformation.FullVersionInfo);
         }
     }
 }
