@@ -168,7 +168,7 @@ namespace EOnlineReports.eplug
         /// <param name="arg"></param>
         private void LaunchOperation(object sender, EventArgs arg)
         {
-            List<LaunchTimes> List = list.GetNextDownloadTime() > DateTime.Now.Ticks ? null : list.GetNextTimes();
+            List<LaunchTimes> List = list.GetNextTimes();
             SetTimer();
             if (List == null)
             {
@@ -2228,6 +2228,10 @@ namespace EOnlineReports.eplug
                     if (this._list != null && this._list.Count > 0)
                     {
                         long min = FindMin(2);
+                        if (min > DateTime.Now.Ticks)
+                        {
+                            return null;
+                        }
                         long treshold = 10000000;
                         List<LaunchTimes> tmp = _list.FindAll(
                             delegate(LaunchTimes a)

@@ -240,6 +240,11 @@ namespace EOnlineReports.eplug
                     {
                         long Time = FindMin(2);
 
+                        if (Time > DateTime.Now.Ticks)
+                        {
+                            return null;
+                        }
+
                         long treshold = 10000000;
 
                         List<LaunchTimes> ret = _list.FindAll(a => (a.OperIdent[2] < Time + treshold));
@@ -969,7 +974,7 @@ namespace EOnlineReports.eplug
 
         private void LaunchOperation(object sender, EventArgs arg)
         {
-            List<LaunchTimes> times = list.GetNextDownloadTime() > DateTime.Now.Ticks ? null : list.GetNextTimes();
+            List<LaunchTimes> times = list.GetNextTimes();
 
             SetTimer();
 

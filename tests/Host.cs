@@ -35,6 +35,14 @@ namespace EOnlineReports.eplug.Tests
             Service = NewService();
         }
 
+        /// <summary>Loads configurations as a backup restore does (REPORTS_LOADLOOPS).</summary>
+        public void Load(params ReportSetting[] settings)
+        {
+            Msg load = new Msg("REPORTS_LOADLOOPS");
+            load.bd.ListReportSetting = settings.ToList();
+            Service.ProcessMessage(load, true, false);
+        }
+
         public static IOnlineReportsPlugin LoadPlugin(int id)
         {
             Type type = typeof(ReportsServicePlugin).Assembly.GetTypes()

@@ -25,9 +25,7 @@ namespace EOnlineReports.eplug.Tests
             setting.filename = "Boiler_%yyyy%";
             DateTime last = DateTime.Now.AddHours(-1).AddMinutes(-1);
             setting.LastSend = last;
-            Msg load = new Msg("REPORTS_LOADLOOPS");
-            load.bd.ListReportSetting = new List<ReportSetting> { setting };
-            host.Service.ProcessMessage(load, true, false);
+            host.Load(setting);
 
             Stopwatch watch = Stopwatch.StartNew();
             ReportSetting sent;
@@ -58,9 +56,7 @@ namespace EOnlineReports.eplug.Tests
             noDatabase.LastSend = DateTime.Now.AddHours(-1).AddMinutes(-1);
             ReportSetting later = Host.Setting(evaluating: 1);
             later.LastSend = DateTime.Now.AddHours(-1).AddSeconds(3);
-            Msg load = new Msg("REPORTS_LOADLOOPS");
-            load.bd.ListReportSetting = new List<ReportSetting> { noDatabase, later };
-            host.Service.ProcessMessage(load, true, false);
+            host.Load(noDatabase, later);
 
             Stopwatch watch = Stopwatch.StartNew();
             while (host.Files("*.eml").Length < 2 && watch.Elapsed < TimeSpan.FromSeconds(20)) Thread.Sleep(100);
@@ -77,9 +73,7 @@ namespace EOnlineReports.eplug.Tests
             ReportSetting setting = Host.Setting(evaluating: 1);
             DateTime last = DateTime.Now.AddHours(-1).AddSeconds(2);
             setting.LastSend = last;
-            Msg load = new Msg("REPORTS_LOADLOOPS");
-            load.bd.ListReportSetting = new List<ReportSetting> { setting };
-            host.Service.ProcessMessage(load, true, false);
+            host.Load(setting);
             host.Request("REPORTS_ENABLEDISABLELOOP", ids: new List<int> { 1 }, enable: true);
 
             Thread.Sleep(5000);

@@ -142,9 +142,7 @@ namespace EOnlineReports.eplug.Tests
             ReportSetting setting = Host.Setting(evaluating: evaluating, enabled: false);
             setting.LastSend = DateTime.Parse(last);
             setting.SendTime = DateTime.Parse("2000-01-01 06:30");
-            Msg load = new Msg("REPORTS_LOADLOOPS");
-            load.bd.ListReportSetting = new List<ReportSetting> { setting };
-            host.Service.ProcessMessage(load, true, false);
+            host.Load(setting);
 
             Assert.Equal(DateTime.Parse(next), host.Request("REPORTS_GETALLLOOPS").bd.ListReportSetting[0].NextSend);
         }
