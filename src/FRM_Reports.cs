@@ -38,7 +38,7 @@ namespace EOnlineReports.eplug
         /// Close the form.
         /// </summary>
         /// <param name="sender"></param>
-        /// <objparam name="e"></objparam>
+        /// <param name="e"></param>
         private void Close(object sender, EventArgs e)
         {
             Close();

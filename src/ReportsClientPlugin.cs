@@ -16,7 +16,7 @@ namespace EOnlineReports.eplug
         /// <summary>
         /// Sets the reference to the mainthread form.
         /// </summary>
-        /// <objparam name="MainForm"></objparam>
+        /// <param name="MainForm"></param>
         public void SetMainThread(object MainForm)
         {
             if (MainForm != null && MainForm is Client.Devices_Form)
@@ -46,9 +46,9 @@ namespace EOnlineReports.eplug
         /// <summary>
         /// Processes incomming messages.
         /// </summary>
-        /// <objparam name="Mes"></objparam>
-        /// <objparam name="reply"></objparam>
-        /// <objparam name="rtrn"></objparam>
+        /// <param name="Mes"></param>
+        /// <param name="reply"></param>
+        /// <param name="rtrn"></param>
         /// <returns></returns>
         public Msg ProcessMessage(Msg Mes, bool reply, bool rtrn)
         {
@@ -82,7 +82,7 @@ namespace EOnlineReports.eplug
         /// <summary>
         /// Fills the reports from MSG to the client.
         /// </summary>
-        /// <objparam name="Mes"></objparam>
+        /// <param name="Mes"></param>
         public void FillReports(Msg Mes)
         {
             if (FRM_Reports != null && FRM_Reports.PNL_rep != null && Mes != null && Mes.bd != null && Mes.bd.ListReportSetting != null)
