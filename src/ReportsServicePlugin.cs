@@ -539,7 +539,7 @@ namespace EOnlineReports.eplug
 
                     using (TR = new StreamReader(main.ConfigsFolderName + FileName, Encoding.Unicode))
                     {
-                        Bd = (MsgBody)serializer.Deserialize(TR); ;
+                        Bd = (MsgBody)serializer.Deserialize(TR);
                     }
 
                     LoadFromStructure(Bd);
@@ -853,7 +853,7 @@ namespace EOnlineReports.eplug
 
                     if (EvaluateTime > 0)
                     {
-                        return now.AddHours((double)EvaluateTime);
+                        return now.AddHours(EvaluateTime);
                     }
 
                     return DateTime.MinValue;
@@ -1929,7 +1929,7 @@ namespace EOnlineReports.eplug
 
             DateTime end = new DateTime(setting.NextSend.Year, setting.NextSend.Month, setting.NextSend.Day, 0, 0, 0);
 
-            DateTime ret = new DateTime(); ;
+            DateTime ret = new DateTime();
 
             long secs = GetEvaluatingTimeInSeconds(setting.EvaluatingTime, end);
 
@@ -2429,7 +2429,7 @@ namespace EOnlineReports.eplug
         {
             DateTime end = new DateTime(DateTime.Now.ToUniversalTime().Year, DateTime.Now.ToUniversalTime().Month, DateTime.Now.ToUniversalTime().Day, 0, 0, 0);
 
-            DateTime ret = new DateTime(); ;
+            DateTime ret = new DateTime();
 
             long secs = GetEvaluatingTimeInSeconds(p, end);
 
