@@ -2232,7 +2232,7 @@ namespace EOnlineReports.eplug
                         {
                             return null;
                         }
-                        long treshold = 10000000;
+                        long treshold = TimeSpan.TicksPerSecond;
                         List<LaunchTimes> tmp = _list.FindAll(
                             delegate(LaunchTimes a)
                             {

@@ -245,7 +245,7 @@ namespace EOnlineReports.eplug
                             return null;
                         }
 
-                        long treshold = 10000000;
+                        long treshold = TimeSpan.TicksPerSecond;
 
                         List<LaunchTimes> ret = _list.FindAll(a => (a.OperIdent[2] < Time + treshold));
                         RemoveAllByTime(Time, treshold);
