@@ -267,13 +267,13 @@ namespace EOnlineReports.eplug
         /// </summary>
         /// <param name="OperID"></param>
         /// <returns></returns>
-        public DateTime GetAfterNextDownloadTime(int p)
+        public DateTime GetAfterNextDownloadTime(int OperID)
         {
             lock (List_Lock)
             {
-                if (Dict.ContainsKey(p))
+                if (Dict.ContainsKey(OperID))
                 {
-                    return CalculateLaunchTime(Dict[p].SendTime, Dict[p].NextSend, Dict[p].EvaluatingTime);
+                    return CalculateLaunchTime(Dict[OperID].SendTime, Dict[OperID].NextSend, Dict[OperID].EvaluatingTime);
                 }
             }
             return DateTime.MaxValue;
@@ -1838,9 +1838,9 @@ namespace EOnlineReports.eplug
         /// <summary>
         /// 
         /// </summary>
-        /// <param name="p"></param>
+        /// <param name="EvaluateTime"></param>
         /// <returns></returns>
-        private DateRange GetRangeByEvalTime(int p)
+        private DateRange GetRangeByEvalTime(int EvaluateTime)
         {
             DateRange evalRange = null;
             DateTime last = new DateTime();
@@ -1850,16 +1850,16 @@ namespace EOnlineReports.eplug
                 DateTime.Now.ToUniversalTime().Month, DateTime.Now.ToUniversalTime().Day,
                 0, 0, 0);
             first = new DateTime();
-            long difference = GetEvaluatingTimeInSeconds(p, last);
+            long difference = GetEvaluatingTimeInSeconds(EvaluateTime, last);
             if (difference == long.MaxValue)
             {
                 return null;
             }
             first = last.AddSeconds(-difference);
-            if (p > 0)
+            if (EvaluateTime > 0)
             {
                 last = DateTime.Now.ToUniversalTime();
-                first = last.AddHours(-p);
+                first = last.AddHours(-EvaluateTime);
             }
             evalRange = new DateRange(first.ToUniversalTime(), last.ToUniversalTime());
 

@@ -1046,13 +1046,13 @@ namespace EOnlineReports.eplug
             }
         }
 
-        public DateTime GetAfterNextDownloadTime(int p)
+        public DateTime GetAfterNextDownloadTime(int OperID)
         {
             lock (List_Lock)
             {
-                if (Dict.ContainsKey(p) == true)
+                if (Dict.ContainsKey(OperID) == true)
                 {
-                    return CalculateLaunchTime(Dict[p].SendTime, Dict[p].NextSend, Dict[p].EvaluatingTime);
+                    return CalculateLaunchTime(Dict[OperID].SendTime, Dict[OperID].NextSend, Dict[OperID].EvaluatingTime);
                 }
                 else
                 {
@@ -1171,17 +1171,17 @@ namespace EOnlineReports.eplug
 
         public List<ReportSetting> GetAllReportSetting()
         {
-            List<ReportSetting> ReitList = new List<ReportSetting>();
+            List<ReportSetting> ret = new List<ReportSetting>();
 
             lock (List_Lock)
             {
                 foreach (KeyValuePair<long, ReportSetting> item in Dict)
                 {
-                    ReitList.Add(item.Value);
+                    ret.Add(item.Value);
                 }
             }
 
-            return ReitList;
+            return ret;
         }
 
         public List<ReportSetting> GetReportSetting(Msg Mes)
@@ -1194,7 +1194,7 @@ namespace EOnlineReports.eplug
 
         public List<ReportSetting> GetReportSetting(List<int> IDs)
         {
-            List<ReportSetting> ReitList = new List<ReportSetting>();
+            List<ReportSetting> ret = new List<ReportSetting>();
 
             lock (List_Lock)
             {
@@ -1202,12 +1202,12 @@ namespace EOnlineReports.eplug
                 {
                     if (Dict.ContainsKey(item) == true && Dict[item] != null)
                     {
-                        ReitList.Add(Dict[item]);
+                        ret.Add(Dict[item]);
                     }
                 }
             }
 
-            return ReitList;
+            return ret;
         }
 
         public ReportSetting GetReportSetting(long ID)
@@ -2425,13 +2425,13 @@ namespace EOnlineReports.eplug
             }
         }
 
-        private DateRange GetRangeByEvalTime(int p)
+        private DateRange GetRangeByEvalTime(int EvaluateTime)
         {
             DateTime end = new DateTime(DateTime.Now.ToUniversalTime().Year, DateTime.Now.ToUniversalTime().Month, DateTime.Now.ToUniversalTime().Day, 0, 0, 0);
 
             DateTime ret = new DateTime();
 
-            long secs = GetEvaluatingTimeInSeconds(p, end);
+            long secs = GetEvaluatingTimeInSeconds(EvaluateTime, end);
 
             if (secs == long.MaxValue)
             {
@@ -2440,10 +2440,10 @@ namespace EOnlineReports.eplug
 
             ret = end.AddSeconds(-secs);
 
-            if (p > 0)
+            if (EvaluateTime > 0)
             {
                 end = DateTime.Now.ToUniversalTime();
-                ret = end.AddHours(-p);
+                ret = end.AddHours(-EvaluateTime);
             }
 
             return new DateRange(ret.ToUniversalTime(), end.ToUniversalTime());
